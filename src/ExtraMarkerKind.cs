@@ -1,0 +1,24 @@
+namespace IxvoTec.LocaterFix
+{
+    /// <summary>
+    /// Selects a glyph in ExtendedMarkerGlyphs.Draw; unmatched values draw nothing.
+    /// </summary>
+    internal enum ExtraMarkerKind
+    {
+        Page,
+        AncientTomb,
+        Compulsion,
+        Dread,
+        Death,
+        Catastrophe,
+        ConceptAccept,
+        ConceptReroll,
+        GoldAltar,
+        CleansingPool,
+        Portal,
+        PeaceFlower,
+        WakeTarget,
+        WakeStop,
+        VoidCell
+    }
+}
