@@ -51,14 +51,14 @@ namespace IxvoTec.LocaterFix.Tests
 
         internal GameObject Make(string name, float x = 0f, GameObject parent = null)
         {
-            var made = new GameObject(name);
-            made.transform.position = new Vector3(x, 0f, 0f);
+            var gameObject = new GameObject(name);
+            gameObject.transform.position = new Vector3(x, 0f, 0f);
             if (parent)
             {
-                made.transform.SetParent(parent.transform);
+                gameObject.transform.SetParent(parent.transform);
             }
-            this.made.Add(made);
-            return made;
+            made.Add(gameObject);
+            return gameObject;
         }
 
         internal T Add<T>(string name, float x = 0f) where T : Component => Make(name, x).AddComponent<T>();
