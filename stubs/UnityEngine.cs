@@ -207,12 +207,14 @@ namespace UnityEngine
 
         public TextureWrapMode wrapMode { get; set; }
 
-        public void SetPixels(Color[] colors) => SetPixels32(colors.Select(c => new Color32((byte)(c.r * 255), (byte)(c.g * 255), (byte)(c.b * 255), (byte)(c.a * 255))).ToArray());
+        public void SetPixels(Color[] colors) => CheckWrite(colors.Length);
+
+        public void SetPixels32(Color32[] colors) => CheckWrite(colors.Length);
 
         // Pixels go to the renderer, which is not part of this stand-in; a write is checked as Unity checks it.
-        public void SetPixels32(Color32[] colors)
+        private void CheckWrite(int count)
         {
-            if (!readable || colors.Length != width * height)
+            if (!readable || count != width * height)
             {
                 throw new InvalidOperationException("Texture '" + name + "' is not readable or the pixel count does not match.");
             }
