@@ -9,6 +9,9 @@ namespace IxvoTec.LocaterFix
     {
         internal static byte[] Rasterize(ExtraMarkerKind kind)
         {
+            // Row-major 64x64 alpha buffer, index x*64+y, where the outer x is the row and the inner
+            // y the column; row 0 becomes the texture's bottom row, so y grows upward in the drawn
+            // figures.
             const int dimension = 64;
             byte[] alpha = new byte[dimension * dimension];
             for (int x = 0; x < dimension; x++)
@@ -20,6 +23,9 @@ namespace IxvoTec.LocaterFix
                     {
                         for (int sx = 0; sx < 2; sx++)
                         {
+                            // Samples sit at the centres of a 2x2 grid inside the pixel, offsets
+                            // 0.25 and 0.75, so pixel (10, 5) tests (10.25, 5.25) through (10.75,
+                            // 5.75).
                             double gx = y + (sx + 0.5) / 2.0;
                             double gy = x + (sy + 0.5) / 2.0;
                             if (Draw(kind, gx, gy))
@@ -27,6 +33,8 @@ namespace IxvoTec.LocaterFix
                         }
                     }
 
+                    // Four samples per pixel give five coverage levels: 0, 1, 2, 3 or 4 hits map
+                    // to alpha 0, 63, 127, 191, 255 (integer division, so 2 hits is 510/4 = 127).
                     alpha[x * dimension + y] = (byte)(covered * 255 / 4);
                 }
             }
@@ -37,14 +45,21 @@ namespace IxvoTec.LocaterFix
         {
             double dx = bx - ax;
             double dy = by - ay;
+            // Projection of the point onto the segment, clamped to 0..1 so ends are rounded caps
+            // rather than an infinite line. A zero-length segment divides by zero and gives NaN,
+            // so the test fails and nothing is drawn.
             double t = Math.Max(0.0, Math.Min(1.0, ((x - ax) * dx + (y - ay) * dy) / (dx * dx + dy * dy)));
             double px = x - ax - t * dx;
             double py = y - ay - t * dy;
+            // Compared squared to skip a square root; width is the half-thickness, so a default
+            // stroke is about 4 units across.
             return px * px + py * py <= width * width;
         }
 
         private static bool Ring(double x, double y, double cx, double cy, double radius, double width = 2.0)
         {
+            // Band of half-width "width" on each side of the radius, the same thickness as Line
+            // strokes.
             return Math.Abs(Math.Sqrt((x - cx) * (x - cx) + (y - cy) * (y - cy)) - radius) <= width;
         }
 
@@ -55,9 +70,15 @@ namespace IxvoTec.LocaterFix
 
         private static bool Diamond(double x, double y, double cx, double cy, double size)
         {
+            // L1 distance gives a square turned 45 degrees; 2.2 is its half-thickness, slightly
+            // wider than a Line stroke.
             return Math.Abs(Math.Abs(x - cx) + Math.Abs(y - cy) - size) < 2.2;
         }
 
+        /// <summary>
+        /// Coordinates are in the 0..64 glyph space; unknown kinds draw nothing, giving a fully
+        /// transparent icon.
+        /// </summary>
         private static bool Draw(ExtraMarkerKind kind, double x, double y)
         {
             switch (kind)
@@ -82,12 +103,16 @@ namespace IxvoTec.LocaterFix
                 case ExtraMarkerKind.ConceptAccept:
                     return Diamond(x, y, 32, 34, 24) || Line(x, y, 21, 32, 29, 24) || Line(x, y, 29, 24, 44, 42);
                 case ExtraMarkerKind.ConceptReroll:
+                    // Cutting the ring at x < 43 leaves a gap on the right where the arrowhead
+                    // sits.
                     return (x < 43 && Ring(x, y, 32, 32, 19)) || Line(x, y, 44, 46, 50, 42) || Line(x, y, 50, 42, 51, 54) || Line(x, y, 50, 42, 39, 43);
                 case ExtraMarkerKind.GoldAltar:
                     return Line(x, y, 12, 12, 52, 12) || Box(x, y, 24, 12, 40, 28) || Line(x, y, 13, 29, 51, 29) || Ring(x, y, 32, 44, 10) || Line(x, y, 32, 38, 32, 50);
                 case ExtraMarkerKind.CleansingPool:
                     return (y <= 27 && Ring(x, y, 32, 28, 21)) || Line(x, y, 11, 28, 53, 28) || Line(x, y, 32, 54, 24, 40) || Line(x, y, 32, 54, 40, 40) || (y <= 40 && Ring(x, y, 32, 40, 8));
                 case ExtraMarkerKind.Portal:
+                    // Dividing the x term by 0.5 doubles it, so the ellipse is narrower
+                    // horizontally: half-width about 17 against a height radius of 24.
                     return Math.Abs(Math.Sqrt((x - 32) * (x - 32) / 0.5 + (y - 32) * (y - 32)) - 24) < 2.5 ||
                         Line(x, y, 24, 32, 41, 32) || Line(x, y, 35, 38, 41, 32) || Line(x, y, 35, 26, 41, 32);
                 case ExtraMarkerKind.PeaceFlower:
@@ -95,6 +120,7 @@ namespace IxvoTec.LocaterFix
                 case ExtraMarkerKind.WakeTarget:
                     return Line(x, y, 14, 49, 32, 55) || Line(x, y, 32, 55, 50, 49) || Line(x, y, 14, 49, 17, 26) || Line(x, y, 50, 49, 47, 26) || Line(x, y, 17, 26, 32, 10) || Line(x, y, 47, 26, 32, 10) || Line(x, y, 32, 24, 32, 44) || Line(x, y, 24, 34, 40, 34);
                 case ExtraMarkerKind.WakeStop:
+                    // Thicker strokes here (3 and 2.5) than the default 2.
                     return Line(x, y, 17, 12, 31, 26, 3) || Line(x, y, 22, 33, 36, 19, 2.5) || Line(x, y, 29, 28, 47, 52) || Line(x, y, 36, 24, 47, 52) || Line(x, y, 29, 28, 36, 24);
                 default:
                     return false;

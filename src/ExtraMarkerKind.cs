@@ -2,6 +2,7 @@ namespace IxvoTec.LocaterFix
 {
     /// <summary>
     /// Selects a glyph in ExtendedMarkerGlyphs.Draw; unmatched values draw nothing.
+    /// Order gives each glyph its numeric value; the name also appears in texture and sprite names.
     /// </summary>
     internal enum ExtraMarkerKind
     {
