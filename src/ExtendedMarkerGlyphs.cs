@@ -9,14 +9,13 @@ namespace IxvoTec.LocaterFix
     {
         internal static byte[] Rasterize(ExtraMarkerKind kind)
         {
-            // Row-major 64x64 alpha buffer, index x*64+y, where the outer x is the row and the inner
-            // y the column; row 0 becomes the texture's bottom row, so y grows upward in the drawn
-            // figures.
+            // Row-major 64x64 alpha buffer, index row*64+column; row 0 becomes the texture's bottom
+            // row, so y grows upward in the drawn figures.
             const int dimension = 64;
             byte[] alpha = new byte[dimension * dimension];
-            for (int x = 0; x < dimension; x++)
+            for (int row = 0; row < dimension; row++)
             {
-                for (int y = 0; y < dimension; y++)
+                for (int column = 0; column < dimension; column++)
                 {
                     int covered = 0;
                     for (int sy = 0; sy < 2; sy++)
@@ -26,8 +25,8 @@ namespace IxvoTec.LocaterFix
                             // Samples sit at the centres of a 2x2 grid inside the pixel, offsets
                             // 0.25 and 0.75, so pixel (10, 5) tests (10.25, 5.25) through (10.75,
                             // 5.75).
-                            double gx = y + (sx + 0.5) / 2.0;
-                            double gy = x + (sy + 0.5) / 2.0;
+                            double gx = column + (sx + 0.5) / 2.0;
+                            double gy = row + (sy + 0.5) / 2.0;
                             if (Draw(kind, gx, gy))
                                 covered++;
                         }
@@ -35,7 +34,7 @@ namespace IxvoTec.LocaterFix
 
                     // Four samples per pixel give five coverage levels: 0, 1, 2, 3 or 4 hits map
                     // to alpha 0, 63, 127, 191, 255 (integer division, so 2 hits is 510/4 = 127).
-                    alpha[x * dimension + y] = (byte)(covered * 255 / 4);
+                    alpha[row * dimension + column] = (byte)(covered * 255 / 4);
                 }
             }
             return alpha;
