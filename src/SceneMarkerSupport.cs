@@ -214,19 +214,18 @@ internal sealed class SceneMarkerSupport : IDisposable
     private Sprite CreateGongIcon()
     {
         iconTexture = new Texture2D(64, 64, TextureFormat.RGBA32, false);
-        // Pixels are written at x * 64 + y, and SetPixels reads rows of 64, so x here selects the
-        // image row.
+        // Pixels are written at row * 64 + column, the order in which SetPixels reads rows of 64.
         var pixels = new Color[4096];
-        for (int x = 0; x < 64; x++) for (int y = 0; y < 64; y++)
+        for (int row = 0; row < 64; row++) for (int column = 0; column < 64; column++)
         {
-            int dy = y - 27, dx = x - 34, radius = dy * dy + dx * dx;
+            int dx = column - 27, dy = row - 34, distanceSquared = dx * dx + dy * dy;
             // Ring covers distances of 13 to 18 pixels from the centre; the inner dot has radius
             // 5.
-            bool ring = radius >= 169 && radius <= 324, hammer = radius <= 25;
-            bool wall = y >= 5 && y <= 9 && x >= 8 && x <= 57 || y >= 45 && y <= 49 && x >= 8 && x <= 57 || x >= 54 && x <= 58 && y >= 5 && y <= 49 || x <= 9 && x >= 5 && y >= 1 && y <= 15 || x <= 9 && x >= 5 && y >= 39 && y <= 53;
-            bool mallet = y >= 38 && y <= 59 && x >= 13 && x <= 35 && Math.Abs(y + x - 72) <= 2;
-            bool head = (y - 39) * (y - 39) + (x - 33) * (x - 33) <= 25;
-            if (ring || hammer || wall || mallet || head) pixels[x * 64 + y] = Color.white;
+            bool ring = distanceSquared >= 169 && distanceSquared <= 324, innerDot = distanceSquared <= 25;
+            bool stand = column >= 5 && column <= 9 && row >= 8 && row <= 57 || column >= 45 && column <= 49 && row >= 8 && row <= 57 || row >= 54 && row <= 58 && column >= 5 && column <= 49 || row <= 9 && row >= 5 && column >= 1 && column <= 15 || row <= 9 && row >= 5 && column >= 39 && column <= 53;
+            bool mallet = column >= 38 && column <= 59 && row >= 13 && row <= 35 && Math.Abs(column + row - 72) <= 2;
+            bool head = (column - 39) * (column - 39) + (row - 33) * (row - 33) <= 25;
+            if (ring || innerDot || stand || mallet || head) pixels[row * 64 + column] = Color.white;
         }
         // Uploads without mipmaps and drops the CPU-side copy, so the pixels cannot be read back
         // afterwards.
